@@ -1,5 +1,4 @@
 using SBAPINet;
-using SBAPINet.Lib;
 using NUnit.Framework;
 using System;
 using System.IO;
@@ -20,6 +19,9 @@ namespace SBAPI_Test
         {
             // SetUp runs before every test, so each test gets a fresh manager and box.
             _manager = new SandboxManager();
+            _manager.SandboxieIniPath = Environment.GetEnvironmentVariable("SBIE_INI");
+            _manager.SandboxRoot = Environment.GetEnvironmentVariable("SBIE_ROOT");
+            _manager.SandboxieCommandPath = Environment.GetEnvironmentVariable("SBIE_START");
             _manager.RefreshSandboxList();
             _box = new Sandbox("DefaultBox", _manager);
         }
@@ -39,8 +41,7 @@ namespace SBAPI_Test
         [Test]
         public void LoadSandboxTestPaths()
         {
-            // These paths are tied to one machine's volume, user and session, so the test fails
-            // elsewhere.
+            // These paths are the ones DefaultBox's own section gives in the sample Sandboxie.ini.
             StringAssert.AreEqualIgnoringCase("\\Device\\HarddiskVolume3\\Sandbox\\Jdoe\\User1", _box.FilePath);
 
             StringAssert.AreEqualIgnoringCase("\\REGISTRY\\USER\\Sandbox_Jdoe_User1", _box.KeyPath);
@@ -98,7 +99,6 @@ namespace SBAPI_Test
             Sandbox NotFoundBox = _manager.FindSandbox("DefaultBox");
             Assert.IsNotNull(NotFoundBox, "No default box set up");
 
-            // If no exception is thrown the test still passes, because neither catch block runs.
             try
             {
                 NotFoundBox.CopySandbox("NotFoundUser", "BoxCopy");
@@ -111,6 +111,7 @@ namespace SBAPI_Test
             {
                 Assert.Fail("Unexpected Exception: " + e.Message);
             }
+            Assert.Fail("No DirectoryNotFoundException was thrown");
         }
 
 
@@ -151,6 +152,7 @@ namespace SBAPI_Test
             {
                 Assert.Fail("Unexpected Exception: " + e.Message);
             }
+            Assert.Fail("No DirectoryNotFoundException was thrown");
         }
         #endregion
 

@@ -1,5 +1,4 @@
 using System;
-using SBAPINet.Lib;
 using SBAPINet;
 using NUnit.Framework;
 using System.Threading;
@@ -12,13 +11,15 @@ namespace SBAPI_Test
         private SandboxManager _mgr;
 
         /// <summary>
-        /// TestFixtureSetUp runs once for the whole fixture, so every test shares one manager and
-        /// the event handlers they attach are never removed.
+        /// SetUp runs before every test, so each test gets its own manager and event handlers.
         /// </summary>
-        [TestFixtureSetUp]
+        [SetUp]
         public void Setup()
         {
             _mgr = new SandboxManager();
+            _mgr.SandboxieIniPath = Environment.GetEnvironmentVariable("SBIE_INI");
+            _mgr.SandboxRoot = Environment.GetEnvironmentVariable("SBIE_ROOT");
+            _mgr.SandboxieCommandPath = Environment.GetEnvironmentVariable("SBIE_START");
         }
 
         /// <summary>
@@ -27,12 +28,9 @@ namespace SBAPI_Test
         [Test]
         public void GetSandboxList()
         {
-            // This only holds before any test has refreshed the shared manager, so it depends on
-            // this test running first.
             Assert.AreEqual(0, _mgr.Count, "Not starting empty");
             _mgr.RefreshSandboxList();
-            // Expects exactly three sandboxes on the test machine; the count depends on the local
-            // setup, not on the library.
+            // Expects the three sandboxes of the sample configuration.
             Assert.AreEqual(3, _mgr.Count, "Count is off, but this may not be a big deal");
         }
         [Test]
@@ -113,9 +111,9 @@ namespace SBAPI_Test
                 actual = process;
             };
 
-            SandboxProcess p = box.Start("calc.exe", 3000, false, false, false);
-            // ProcessFound is only expected after the process list is refreshed, unlike
-            // ProcessStart.
+            // Started through another Sandbox object of the same box, as by another caller, so the
+            // manager's box learns of it only when its process list is refreshed.
+            SandboxProcess p = new Sandbox(box.Name, _mgr).Start("calc.exe", 3000, false, false, false);
             box.RefreshProcessList();
 
             Assert.IsNotNull(actual, "Process found event was not caught");

@@ -1,4 +1,3 @@
-using SBAPINet.Lib;
 using SBAPINet;
 using NUnit.Framework;
 

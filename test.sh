@@ -1,0 +1,6 @@
+#!/bin/bash
+# Builds the library, its tests and the host's stand-in, then runs every test with nunit-console
+# on a fresh copy of the sample configuration; the results go to TestResult.xml.
+cd "$(dirname "$0")"
+. stubs/sandboxie/prepare.sh 001_SBAPITest
+nunit-console -nologo -noshadow 001_SBAPITest/bin/Debug/net48/SBAPITest.dll
