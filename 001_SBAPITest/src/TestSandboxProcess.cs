@@ -1,3 +1,4 @@
+using System;
 using SBAPINet;
 using NUnit.Framework;
 
@@ -6,13 +7,33 @@ namespace SBAPI_Test
     [TestFixture]
     public class TestSandboxProcess
     {
+        private SandboxManager _manager;
+
+        [SetUp]
+        public void Setup()
+        {
+            _manager = new SandboxManager();
+            _manager.SandboxieIniPath = Environment.GetEnvironmentVariable("SBIE_INI");
+            _manager.SandboxRoot = Environment.GetEnvironmentVariable("SBIE_ROOT");
+            _manager.SandboxieCommandPath = Environment.GetEnvironmentVariable("SBIE_START");
+        }
+
         /// <summary>
-        /// This test has an empty body, so it always passes and checks nothing about
-        /// SandboxProcess.
+        /// Starts a program in DefaultBox and checks what the host reports of the process.
         /// </summary>
         [Test]
-        public void LoadSandboxTestName()
+        public void StartedProcessInformation()
         {
+            _manager.RefreshSandboxList();
+            Sandbox box = _manager.FindSandbox("DefaultBox");
+            SandboxProcess p = box.Start("calc.exe", 3000, false, false, false);
+
+            StringAssert.AreEqualIgnoringCase("calc.exe", p.Imagename);
+            Assert.AreSame(box, p.ParentSandbox);
+            StringAssert.StartsWith("S-1-", p.SidString);
+            Assert.AreNotEqual(0, p.SessionId, "Session id was not reported");
+            Assert.GreaterOrEqual(p.OpenTime, TimeSpan.Zero);
+            p.Terminate();
         }
     }
 }

@@ -37,7 +37,7 @@ namespace SBAPINet {
                                                  Byte[] boxname,
                                                  Byte[] imagename,
                                                  Byte[] sidstring,
-                                                 UIntPtr sessionid);
+                                                 ref UInt32 sessionid);
 
         [DllImport("SbieDll.dll")]
         private static extern Boolean SbieDll_KillOne(UInt64 processid);
@@ -147,13 +147,12 @@ namespace SBAPINet {
             // 48 UTF-16 characters each for image name and SID string, including the terminator.
             Byte[] imagename = new Byte[48*2];
             Byte[] sidstring = new Byte[48*2];
-            // Passed by value as a zero pointer, so the session id is never written back and
-            // _sessionId is always 0.
-            UIntPtr sid = UIntPtr.Zero;
-            SandboxNative.SbieApi_QueryProcess(proc.ProcessId, boxname, imagename, sidstring, sid);
+            // Passed by reference, so the host writes the process's session id back into sid.
+            UInt32 sid = 0;
+            SandboxNative.SbieApi_QueryProcess(proc.ProcessId, boxname, imagename, sidstring, ref sid);
             proc._imageName = ConvertFromWChar(imagename);
             proc._sidString = ConvertFromWChar(sidstring);
-            proc._sessionId = sid.ToUInt32();
+            proc._sessionId = sid;
             return proc;
         }
 
