@@ -256,9 +256,9 @@ uint32_t SbieApi_ReloadConf(uint32_t sessionid)
     return STATUS_SUCCESS;
 }
 
-/* There is no hooking engine on this host: the hook is only reported. */
-void SbieDll_Hook(const WCHAR *hookname, void *sourcefunc, void *detourfunc)
+/* There is no hooking engine on this host: the hook is only reported. Its name comes as the
+ * library's Char[], which the marshaller hands on as 8-bit characters. */
+void SbieDll_Hook(const char *hookname, void *sourcefunc, void *detourfunc)
 {
-    char hook[256];
-    fprintf(stderr, "SbieDll_Hook: no hooking engine here, %s is not set\n", name(hookname, hook));
+    fprintf(stderr, "SbieDll_Hook: no hooking engine here, %.64s is not set\n", hookname);
 }
