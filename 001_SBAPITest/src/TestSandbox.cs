@@ -18,10 +18,7 @@ namespace SBAPI_Test
         public void Setup()
         {
             // SetUp runs before every test, so each test gets a fresh manager and box.
-            _manager = new SandboxManager();
-            _manager.SandboxieIniPath = Environment.GetEnvironmentVariable("SBIE_INI");
-            _manager.SandboxRoot = Environment.GetEnvironmentVariable("SBIE_ROOT");
-            _manager.SandboxieCommandPath = Environment.GetEnvironmentVariable("SBIE_START");
+            _manager = TestManager.Create();
             _manager.RefreshSandboxList();
             _box = new Sandbox("DefaultBox", _manager);
         }

@@ -16,10 +16,7 @@ namespace SBAPI_Test
         [SetUp]
         public void Setup()
         {
-            _mgr = new SandboxManager();
-            _mgr.SandboxieIniPath = Environment.GetEnvironmentVariable("SBIE_INI");
-            _mgr.SandboxRoot = Environment.GetEnvironmentVariable("SBIE_ROOT");
-            _mgr.SandboxieCommandPath = Environment.GetEnvironmentVariable("SBIE_START");
+            _mgr = TestManager.Create();
         }
 
         /// <summary>

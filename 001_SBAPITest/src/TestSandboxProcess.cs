@@ -12,10 +12,7 @@ namespace SBAPI_Test
         [SetUp]
         public void Setup()
         {
-            _manager = new SandboxManager();
-            _manager.SandboxieIniPath = Environment.GetEnvironmentVariable("SBIE_INI");
-            _manager.SandboxRoot = Environment.GetEnvironmentVariable("SBIE_ROOT");
-            _manager.SandboxieCommandPath = Environment.GetEnvironmentVariable("SBIE_START");
+            _manager = TestManager.Create();
         }
 
         /// <summary>
