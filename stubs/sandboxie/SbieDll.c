@@ -62,7 +62,7 @@ static void load_conf(void)
     FILE *f = path ? fopen(path, "rb") : NULL;
     static char *text;
     char *w = NULL, *line;
-    long n = 0;
+    long n = 0, bom;
     if (f) {
         fseek(f, 0, SEEK_END);
         n = ftell(f);
@@ -76,7 +76,8 @@ static void load_conf(void)
     text = calloc(n * 2 + 1, 1);
     lines = malloc((n / 2 + 1) * sizeof *lines);
     nlines = 0;
-    convert("UTF-8", "UTF-16LE", n >= 2 && (uint8_t)w[0] == 0xFF && (uint8_t)w[1] == 0xFE ? w + 2 : w, n, text, n * 2);
+    bom = n >= 2 && (uint8_t)w[0] == 0xFF && (uint8_t)w[1] == 0xFE ? 2 : 0;
+    convert("UTF-8", "UTF-16LE", w + bom, n - bom, text, n * 2);
     free(w);
     for (line = strtok(text, "\n"); line; line = strtok(NULL, "\n")) {
         line[strcspn(line, "\r")] = 0;
