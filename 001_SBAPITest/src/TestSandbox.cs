@@ -44,6 +44,10 @@ namespace SBAPI_Test
             StringAssert.AreEqualIgnoringCase("\\REGISTRY\\USER\\Sandbox_Jdoe_User1", _box.KeyPath);
 
             StringAssert.AreEqualIgnoringCase("\\Sandbox\\Jdoe\\User1\\Session_1", _box.IpcPath);
+
+            // Mail has no paths of its own, so they are the global ones with its name in them.
+            Sandbox mail = new Sandbox("Mail", _manager);
+            Assert.AreEqual("\\Sandbox\\" + Environment.UserName + "\\Mail\\Session_1", mail.IpcPath);
         }
 
         /// <summary>
@@ -52,8 +56,8 @@ namespace SBAPI_Test
         [Test]
         public void StartProcessTest()
         {
-            SandboxProcess p1 = _box.Start("iexplorer.exe", 3000, false, false, false);
-            StringAssert.AreEqualIgnoringCase("iexplorer.exe", p1.Imagename);
+            SandboxProcess p1 = _box.Start("iexplore.exe", 3000, false, false, false);
+            StringAssert.AreEqualIgnoringCase("iexplore.exe", p1.Imagename);
         }
 
         /// <summary>

@@ -17,13 +17,15 @@ namespace SBAPI_Test
         }
 
         /// <summary>
-        /// Reads the second value of a setting of DefaultBox, and one that is not there.
+        /// Reads the second value of a setting of DefaultBox, a setting of Mail, and one that is not
+        /// there.
         /// </summary>
         [Test]
         public void QueryConfiguration()
         {
             SandboxNative native = new SandboxNative();
             Assert.AreEqual("%Desktop%", native.QueryConfiguration("DefaultBox", "RecoverFolder", 1));
+            Assert.AreEqual("%Personal%", native.QueryConfiguration("Mail", "ClosedFilePath"));
             Assert.AreEqual("", native.QueryConfiguration("DefaultBox", "NoSuchSetting"));
         }
 

@@ -59,10 +59,9 @@ namespace SBAPINet {
             if (nosbiectrl) sb.Append(" /nosbiectrl ");
             if (startcom) sb.Append(" /startcom ");
             if (silent) sb.Append(" /silent ");
-            // The box name and application are joined unquoted, so an application path with spaces
-            // reaches Start.exe as several arguments.
-            sb.AppendFormat("/box:{0} {1}", Name, application);
-            Process.Start(Manager.SandboxieCommandPath, sb.ToString());
+            // The application is quoted, so a path with spaces reaches Start.exe as one argument.
+            sb.AppendFormat("/box:{0} \"{1}\"", Name, application);
+            Process.Start(Manager.SandboxieCommandPath, sb.ToString())?.Dispose();
             // Start.exe returns before the boxed program is running, so the list is read again
             // only after this fixed wait.
             Thread.Sleep(sleepTicks);
@@ -149,9 +148,9 @@ namespace SBAPINet {
             var inicontents = System.Text.Encoding.Unicode.GetString(inibits);
 
             // Name is inserted into the pattern unescaped. The section is taken as the header, one
-            // blank line, then up to 50 non-empty lines; if there is no match, Value is empty and
-            // only blank lines are appended.
-            var match = System.Text.RegularExpressions.Regex.Match(inicontents, @"\[" + Name + @"\]\r\n\r\n(.+\r\n){1,50}");
+            // blank line, then every non-empty line up to the next blank one; if there is no match,
+            // Value is empty and only blank lines are appended.
+            var match = System.Text.RegularExpressions.Regex.Match(inicontents, @"\[" + Name + @"\]\r\n\r\n(.+\r\n)+");
             var temp = match.Value;
             temp = temp.Replace("[" + Name + "]", "[" + newboxname + "]");
             // The copied section is appended at the end of the file rather than placed next to the
@@ -194,9 +193,8 @@ namespace SBAPINet {
             var inibits = System.IO.File.ReadAllBytes(Manager.SandboxieIniPath);
             var inicontents = System.Text.Encoding.Unicode.GetString(inibits);
 
-            // Removes the section using the same pattern CopySandbox uses to find it, so a section
-            // with more than 50 lines leaves its tail behind.
-            inicontents = System.Text.RegularExpressions.Regex.Replace(inicontents, @"\[" + Name + @"\]\r\n\r\n(.+\r\n){1,50}", "");
+            // Removes the section using the same pattern CopySandbox uses to find it.
+            inicontents = System.Text.RegularExpressions.Regex.Replace(inicontents, @"\[" + Name + @"\]\r\n\r\n(.+\r\n)+", "");
 
             inibits = System.Text.Encoding.Unicode.GetBytes(inicontents);
             System.IO.File.WriteAllBytes(Manager.SandboxieIniPath, inibits);

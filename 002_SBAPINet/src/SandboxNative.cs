@@ -84,7 +84,7 @@ namespace SBAPINet {
             UInt64 keypathlen = 0;
             UInt64 ipcpathlen = 0;
 
-            var boxname = Encoding.Unicode.GetBytes(box.Name);
+            var boxname = Encoding.Unicode.GetBytes(box.Name + "\0");
             // First call passes null buffers so the native side only reports the required byte
             // lengths.
             var result = SandboxNative.SbieApi_QueryBoxPath(boxname, null, null, null, ref filepathlen, ref keypathlen, ref ipcpathlen);
@@ -128,7 +128,7 @@ namespace SBAPINet {
             // Element 0 receives the count and the rest the pids, so at most 511 processes can be
             // returned.
             UInt32[] processlist = new UInt32[512];
-            var putf16name = Encoding.Unicode.GetBytes(boxname);
+            var putf16name = Encoding.Unicode.GetBytes(boxname + "\0");
             SandboxNative.SbieApi_EnumProcessEx(putf16name, allsessions, whichsession, processlist);
 
             List<UInt32> res = new List<uint>();
@@ -163,15 +163,15 @@ namespace SBAPINet {
 
         public static Boolean TerminateAllProcesses(String boxname, Int32 sessionid = -1)
         {
-            var atf16boxname = Encoding.Unicode.GetBytes(boxname);
+            var atf16boxname = Encoding.Unicode.GetBytes(boxname + "\0");
             // A sessionid of -1 is the default passed for every session.
             return SbieDll_KillAll(sessionid, atf16boxname);
         }
 
         public String QueryConfiguration(String sectionName, String settingName, Int32 settingindex = 0)
         {
-            var atf16sect = Encoding.Unicode.GetBytes(sectionName);
-            var atf16setting = Encoding.Unicode.GetBytes(settingName);
+            var atf16sect = Encoding.Unicode.GetBytes(sectionName + "\0");
+            var atf16setting = Encoding.Unicode.GetBytes(settingName + "\0");
             // 8000 bytes is 4000 UTF-16 characters; the same size is passed as valuelen.
             var atf16value = new Byte[8000];
             SandboxNative.SbieApi_QueryConf(atf16sect, atf16setting, (UInt32)settingindex, atf16value, 8000);
@@ -189,7 +189,7 @@ namespace SBAPINet {
 
         public void SetHook(String hookName, Delegate sourcefunction, Delegate detourfunction)
         {
-            SandboxNative.SbieDll_Hook(hookName.ToCharArray(), sourcefunction, detourfunction);
+            SandboxNative.SbieDll_Hook((hookName + "\0").ToCharArray(), sourcefunction, detourfunction);
         }
     }
 }

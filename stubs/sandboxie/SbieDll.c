@@ -31,8 +31,7 @@ static size_t convert(const char *to, const char *from, const void *in, size_t i
     return outlen - left;
 }
 
-/* A name the library passes has no terminator of its own: read up to its first NUL, at most 64
- * characters. */
+/* A name the library passes: read up to its NUL, at most 64 characters. */
 static const char *name(const WCHAR *w, char out[256])
 {
     size_t n = 0;

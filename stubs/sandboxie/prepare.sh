@@ -14,7 +14,7 @@ mkdir -p "$SBIE_ROOT/$(id -un)/DefaultBox" "$folder/bin"
 echo "a file in the box" >"$SBIE_ROOT/$(id -un)/DefaultBox/file.txt"
 
 # The programs started inside a box: they stay running about a minute, then end.
-for program in calc.exe iexplorer.exe; do
+for program in calc.exe iexplore.exe; do
     printf '#!/bin/sh\nsleep 60\n' >"$folder/bin/$program"
     chmod +x "$folder/bin/$program"
 done
