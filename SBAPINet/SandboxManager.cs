@@ -60,9 +60,9 @@ namespace SBAPINet {
 
             // Collect first and remove afterwards, since removing while enumerating the list
             // itself would throw.
-            var removidil = FindAll(s => !s.Refreshed);
+            var remlist = FindAll(s => !s.Refreshed);
 
-            foreach(var sandbox in removidil) {
+            foreach(var sandbox in remlist) {
                 Remove(sandbox);
                 if(SandboxRemoved != null) SandboxRemoved(sandbox);
             }

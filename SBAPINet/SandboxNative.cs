@@ -128,8 +128,8 @@ namespace SBAPINet {
             // Element 0 receives the count and the rest the pids, so at most 511 processes can be
             // returned.
             UInt32[] processlist = new UInt32[512];
-            var putf16name = Encoding.Unicode.GetBytes(boxname + "\0");
-            SandboxNative.SbieApi_EnumProcessEx(putf16name, allsessions, whichsession, processlist);
+            var utf16name = Encoding.Unicode.GetBytes(boxname + "\0");
+            SandboxNative.SbieApi_EnumProcessEx(utf16name, allsessions, whichsession, processlist);
 
             List<UInt32> res = new List<uint>();
 
@@ -163,19 +163,19 @@ namespace SBAPINet {
 
         public static Boolean TerminateAllProcesses(String boxname, Int32 sessionid = -1)
         {
-            var atf16boxname = Encoding.Unicode.GetBytes(boxname + "\0");
+            var utf16boxname = Encoding.Unicode.GetBytes(boxname + "\0");
             // A sessionid of -1 is the default passed for every session.
-            return SbieDll_KillAll(sessionid, atf16boxname);
+            return SbieDll_KillAll(sessionid, utf16boxname);
         }
 
         public String QueryConfiguration(String sectionName, String settingName, Int32 settingindex = 0)
         {
-            var atf16sect = Encoding.Unicode.GetBytes(sectionName + "\0");
-            var atf16setting = Encoding.Unicode.GetBytes(settingName + "\0");
+            var utf16sect = Encoding.Unicode.GetBytes(sectionName + "\0");
+            var utf16setting = Encoding.Unicode.GetBytes(settingName + "\0");
             // 8000 bytes is 4000 UTF-16 characters; the same size is passed as valuelen.
-            var atf16value = new Byte[8000];
-            SandboxNative.SbieApi_QueryConf(atf16sect, atf16setting, (UInt32)settingindex, atf16value, 8000);
-            return ConvertFromWChar(atf16value);
+            var utf16value = new Byte[8000];
+            SandboxNative.SbieApi_QueryConf(utf16sect, utf16setting, (UInt32)settingindex, utf16value, 8000);
+            return ConvertFromWChar(utf16value);
         }
 
         public static UInt32 ReloadConfiguration(Int32 sessionid = -1)
