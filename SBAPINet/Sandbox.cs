@@ -151,11 +151,10 @@ namespace SBAPINet {
             // blank line, then every non-empty line up to the next blank one; if there is no match,
             // Value is empty and only blank lines are appended.
             var match = System.Text.RegularExpressions.Regex.Match(inicontents, @"\[" + Name + @"\]\r\n\r\n(.+\r\n)+");
-            var temp = match.Value;
-            temp = temp.Replace("[" + Name + "]", "[" + newboxname + "]");
+            var section = match.Value.Replace("[" + Name + "]", "[" + newboxname + "]");
             // The copied section is appended at the end of the file rather than placed next to the
             // source section.
-            inicontents = inicontents + Environment.NewLine + Environment.NewLine + temp;
+            inicontents = inicontents + Environment.NewLine + Environment.NewLine + section;
 
             inibits = System.Text.Encoding.Unicode.GetBytes(inicontents);
             System.IO.File.WriteAllBytes(Manager.SandboxieIniPath, inibits);

@@ -54,8 +54,7 @@ namespace SBAPINet {
         private static String ConvertFromWChar(Byte[] incoming) {
             var s = Encoding.Unicode.GetString(incoming);
             // Cuts at the first UTF-16 NUL; Remove throws if the buffer holds no NUL at all.
-            s = s.Remove(s.IndexOf("\0"));
-            return s;
+            return s.Remove(s.IndexOf("\0"));
         }
 
         public static List<String> EnumerateSandboxes()
@@ -72,8 +71,7 @@ namespace SBAPINet {
                 i = SbieApi_EnumBoxes(i, boxname);
                 if(i == -1) break;
 
-                var st = ConvertFromWChar(boxname);
-                result.Add(st);
+                result.Add(ConvertFromWChar(boxname));
             }
             return result;
         }
@@ -87,14 +85,14 @@ namespace SBAPINet {
             var boxname = Encoding.Unicode.GetBytes(box.Name + "\0");
             // First call passes null buffers so the native side only reports the required byte
             // lengths.
-            var result = SandboxNative.SbieApi_QueryBoxPath(boxname, null, null, null, ref filepathlen, ref keypathlen, ref ipcpathlen);
+            SandboxNative.SbieApi_QueryBoxPath(boxname, null, null, null, ref filepathlen, ref keypathlen, ref ipcpathlen);
 
             // Sizes from the first call; a path that grows between the two calls would not fit.
             var filepath = new Byte[filepathlen];
             var keypath = new Byte[keypathlen];
             var ipcpath = new Byte[ipcpathlen];
 
-            result = SandboxNative.SbieApi_QueryBoxPath(boxname, filepath, keypath, ipcpath, ref filepathlen, ref keypathlen, ref ipcpathlen);
+            SandboxNative.SbieApi_QueryBoxPath(boxname, filepath, keypath, ipcpath, ref filepathlen, ref keypathlen, ref ipcpathlen);
 
             box._filePath = ConvertFromWChar(filepath);
             box._keyPath = ConvertFromWChar(keypath);
@@ -110,13 +108,13 @@ namespace SBAPINet {
             UInt64 keypathlen = 0;
             UInt64 ipcpathlen = 0;
 
-            var result = SandboxNative.SbieApi_QueryProcessPath(processid, null, null, null, ref filepathlen, ref keypathlen, ref ipcpathlen);
+            SandboxNative.SbieApi_QueryProcessPath(processid, null, null, null, ref filepathlen, ref keypathlen, ref ipcpathlen);
 
             var filepath = new Byte[filepathlen];
             var keypath = new Byte[keypathlen];
             var ipcpath = new Byte[ipcpathlen];
 
-            result = SandboxNative.SbieApi_QueryProcessPath(processid, filepath, keypath, ipcpath, ref filepathlen, ref keypathlen, ref ipcpathlen);
+            SandboxNative.SbieApi_QueryProcessPath(processid, filepath, keypath, ipcpath, ref filepathlen, ref keypathlen, ref ipcpathlen);
 
             box._filePath = ConvertFromWChar(filepath);
             box._keyPath = ConvertFromWChar(keypath);
@@ -172,9 +170,9 @@ namespace SBAPINet {
         {
             var utf16sect = Encoding.Unicode.GetBytes(sectionName + "\0");
             var utf16setting = Encoding.Unicode.GetBytes(settingName + "\0");
-            // 8000 bytes is 4000 UTF-16 characters; the same size is passed as valuelen.
+            // 8000 bytes is 4000 UTF-16 characters; the buffer's length is passed as valuelen.
             var utf16value = new Byte[8000];
-            SandboxNative.SbieApi_QueryConf(utf16sect, utf16setting, (UInt32)settingindex, utf16value, 8000);
+            SandboxNative.SbieApi_QueryConf(utf16sect, utf16setting, (UInt32)settingindex, utf16value, (UInt32)utf16value.Length);
             return ConvertFromWChar(utf16value);
         }
 
