@@ -97,12 +97,12 @@ namespace SBAPI_Test
         public void CopySandbox_DirectoryNotExist()
         {
             _manager.RefreshSandboxList();
-            Sandbox NotFoundBox = _manager.FindSandbox("DefaultBox");
-            Assert.IsNotNull(NotFoundBox, "No default box set up");
+            Sandbox box = _manager.FindSandbox("DefaultBox");
+            Assert.IsNotNull(box, "No default box set up");
 
             try
             {
-                NotFoundBox.CopySandbox("NotFoundUser", "BoxCopy");
+                box.CopySandbox("NotFoundUser", "BoxCopy");
             }
             catch (DirectoryNotFoundException e)
             {

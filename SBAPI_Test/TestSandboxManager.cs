@@ -139,7 +139,7 @@ namespace SBAPI_Test
             Thread.Sleep(2000);
             box.RefreshProcessList();
 
-            Assert.IsNotNull(actual, "Process found event was not caught");
+            Assert.IsNotNull(actual, "Process removed event was not caught");
         }
 
         [Test]
